@@ -299,8 +299,10 @@ public class NaninovelScriptDumper : NaninovelPlugin
             return;
         }
 
-        string translationPath = Path.Combine(replaceRoot, normalized.Replace('/', Path.DirectorySeparatorChar) + ".nani");
-        if (!File.Exists(translationPath))
+        // The edition decides the folders: the base edition tries trans/base before trans/.
+        EncoreGameVersion.TryDetect();
+        string translationPath = EncoreScriptFiles.Resolve(replaceRoot, Path.Combine(replaceRoot, "base"), normalized, EncoreGameVersion.IsPlus);
+        if (translationPath == null)
         {
             return;
         }
@@ -314,9 +316,12 @@ public class NaninovelScriptDumper : NaninovelPlugin
             {
                 return;
             }
-            // Only the text map is swapped; the target keeps its own playlist and lines, so the
-            // translation must keep the same structure and text identifiers.
-            ScriptTextMapField.SetValue(target, ScriptTextMapField.GetValue(donor));
+            // Only the text map is merged in; the target keeps its own playlist and lines, so the
+            // translation must keep the same text identifiers or map them in the alias file.
+            ScriptTextMapField.SetValue(target, EncoreScriptFiles.MergeTextMap(
+                (IReadOnlyDictionary<string, string>)ScriptTextMapField.GetValue(target),
+                (IReadOnlyDictionary<string, string>)ScriptTextMapField.GetValue(donor),
+                Path.Combine(replaceRoot, "base_text_id_aliases.tsv"), normalized, EncoreGameVersion.IsPlus));
         }
         catch (Exception ex)
         {
