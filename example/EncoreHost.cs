@@ -127,7 +127,7 @@ public static class EncoreHost
             Console.WriteLine(shown);
         }
         foreach (var avatar in Engine.GetService<CharacterManager>().AvatarTextureLoader.Loaded)
-            Console.WriteLine("avatar " + avatar.Path + " " + Size(avatar.Object));
+            Console.WriteLine("avatar " + Path.GetFileName(avatar.Path) + " " + Size(avatar.Object));
         var printerImages = Resources.FindObjectsOfTypeAll(typeof(RawImage)).Cast<RawImage>()
             .Where(image => image.transform.parent != null && image.transform.parent.name == "MyADV");
         foreach (var image in printerImages)
