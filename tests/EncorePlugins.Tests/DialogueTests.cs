@@ -5,8 +5,10 @@ public class DialogueTests
 {
     static DialogueTests()
     {
-        TestGame.Write("Scripts/Scenario/scenario2_0014.nani",
-            "由綺: 「こんにちは<br>　またね」|#72549e99|\n通行人: plain text|#bbbb2222|\n");
+        const string lines = "由綺: 「こんにちは<br>　またね」|#72549e99|\n通行人: plain text|#bbbb2222|\n";
+        // The aliased script is played by one test only, so its one remap log line is seen there.
+        TestGame.Write("Scripts/Scenario/scenario2_0014.nani", lines);
+        TestGame.Write("Scripts/Scenario/indent.nani", lines);
     }
 
     [Fact]
@@ -22,7 +24,7 @@ public class DialogueTests
     [Fact]
     public void DialogueAndBacklogAreIndentedInTheSwappedFontWithMappedNames()
     {
-        var output = TestGame.Run("play Scenario/scenario2_0014");
+        var output = TestGame.Run("play Scenario/indent");
 
         const string indented = "「<indent=1em>こんにちは</indent><br>　<indent=1em>またね」</indent>";
         Assert.Contains("print 由绮: " + indented + " [思源黑体 SDF]\n", output);

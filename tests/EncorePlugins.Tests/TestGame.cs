@@ -88,5 +88,5 @@ internal static class Private
 
     internal static void Set(Type type, object target, string field, object value) => type.GetField(field, All).SetValue(target, value);
 
-    internal static T Plugin<T>() where T : UnityEngine.Component => BepInEx.Bootstrap.Chainloader.ManagerObject.GetComponent<T>();
+    internal static T Plugin<T>() where T : UnityEngine.Component => TestGame.StartOutput != null ? BepInEx.Bootstrap.Chainloader.ManagerObject.GetComponent<T>() : null;
 }
