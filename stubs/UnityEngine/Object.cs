@@ -267,6 +267,7 @@ namespace UnityEngine
         public static float unscaledDeltaTime => FrameLoop.FrameTime;
     }
 
+    // Named by a using alias in NaninovelScriptDumper; nothing calls it.
     public static class Debug
     {
     }
