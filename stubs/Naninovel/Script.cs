@@ -47,7 +47,7 @@ namespace Naninovel
 
         public IReadOnlyList<ScriptLine> Lines => lines;
 
-        public static Script FromText(string path, string text, string filePath = null)
+        public static Script FromText(string path, string text, string filePath)
         {
             var script = new Script { name = path, path = path, textMap = new Dictionary<string, string>(), lines = new List<ScriptLine>() };
             var sourceLines = text.Replace("\r\n", "\n").Split('\n');

@@ -84,7 +84,7 @@ namespace UnityEngine
         private readonly List<Component> components = new List<Component>();
         private bool active = true;
 
-        public GameObject(string name = "New Game Object")
+        public GameObject(string name)
         {
             this.name = name;
             transform = AddComponent<Transform>();
