@@ -325,7 +325,7 @@ public class NaninovelScriptDumper : NaninovelPlugin
         }
         catch (Exception ex)
         {
-            Log.LogWarning(normalized);
+            Log.LogWarning(normalized + " | " + ex.Message);
         }
         finally
         {

@@ -614,9 +614,9 @@ public class ReplaceNamePlugin : NaninovelPlugin
     private static string ApplyReplace(string currentName)
     {
         string rep;
-        // The whole name must match a key, ignoring case. Names not in the map pass through
-        // unchanged.
-        return ReplaceMap.TryGetValue(currentName, out rep) ? rep : currentName;
+        // The whole name must match a key, ignoring case. Names not in the map, and a character
+        // with no name at all (null), pass through unchanged.
+        return currentName != null && ReplaceMap.TryGetValue(currentName, out rep) ? rep : currentName;
     }
     public static void Postfix_GetAuthorName(string characterId, ref string __result)
     {
@@ -627,9 +627,8 @@ public class ReplaceNamePlugin : NaninovelPlugin
 
     private void TryPatch()
     {
-        // The flag is set before the attempt, so a failed patch is not retried.
+        // The flag is set once the patch is in, so a failed patch is retried on the next scene load.
         if (patched) return;
-        patched = true;
 
         try
         {
@@ -638,11 +637,17 @@ public class ReplaceNamePlugin : NaninovelPlugin
                 "GetAuthorName");
 
             if (m != null)
+            {
                 harmony.Patch(m,
                     postfix: new HarmonyMethod(typeof(ReplaceNamePlugin), nameof(Postfix_GetAuthorName)));
+                patched = true;
+            }
+            else
+                Log.LogWarning("CharacterManager.GetAuthorName not found.");
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            Log.LogWarning("Author name patch failed: " + ex.Message);
         }
     }
 }

@@ -30,6 +30,11 @@ public class DialogueTests
         Assert.Contains("print 由绮: " + indented + " [思源黑体 SDF]\n", output);
         Assert.Contains("backlog 由绮: " + indented + "\n", output);
         Assert.Contains("print 通行人: plain text [思源黑体 SDF]\n", output);
+
+        // A character with no display name gets no author name from the engine.
+        string noName = null;
+        ReplaceNamePlugin.Postfix_GetAuthorName("通行人", ref noName);
+        Assert.Null(noName);
     }
 
     [Fact]

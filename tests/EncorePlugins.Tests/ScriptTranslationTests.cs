@@ -39,7 +39,7 @@ public class ScriptTranslationTests
         {
             var output = TestGame.Run("play Scenario/aliased");
 
-            Assert.Contains("[Warning:Naninovel Script Dump and Replace] Scenario/aliased\n", output);
+            Assert.Contains("[Warning:Naninovel Script Dump and Replace] Scenario/aliased | Invalid base text ID alias: Scenario/aliased\tb1\n", output);
             Assert.Contains("print base text [", output);
         }
         finally
