@@ -125,9 +125,9 @@ public class ReplaceImagePlugin : NaninovelPlugin
 
         // Subscribing has to wait for Naninovel's engine and services to exist, so it is deferred
         // to the coroutine.
-        StartCoroutine(WaitNaninovelThenPatch(Subscrib));
+        StartCoroutine(WaitNaninovelThenPatch(Subscribe));
     }
-    private void Subscrib()
+    private void Subscribe()
     {
         if (!cfgEnable) return;
         SubscribeActorManagers();
