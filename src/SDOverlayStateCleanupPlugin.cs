@@ -106,13 +106,13 @@ public sealed class SDOverlayStateCleanupPlugin : NaninovelPlugin
         var hasDifferentScriptTarget = !string.IsNullOrEmpty(loadOriginScriptPath) &&
             !string.IsNullOrEmpty(targetScriptPath) &&
             !string.Equals(loadOriginScriptPath, targetScriptPath, StringComparison.OrdinalIgnoreCase);
-        var targetWantsVisibleSd = LoadedStateWantsVisibleSd(state, out var serializedReason);
+        var targetWantsVisibleSd = LoadedStateWantsVisibleSd(state, out _);
         var loadedWantsVisibleSd = targetWantsVisibleSd;
         // A visible SD001 in the save is only second-guessed when the load jumps to a different
         // script; the script scan can then override it to hidden, but it is never consulted to
         // turn a hidden overlay on.
         if (targetWantsVisibleSd && hasDifferentScriptTarget &&
-            TryGetScriptSdVisibility(state, out var scriptVisible, out var scriptReason))
+            TryGetScriptSdVisibility(state, out var scriptVisible, out _))
         {
             loadedWantsVisibleSd = scriptVisible;
         }
@@ -564,8 +564,7 @@ public sealed class SDOverlayStateCleanupPlugin : NaninovelPlugin
             log.LogWarning("Failed to remove managed SD overlay at " + source + ": " + ex.Message);
         }
 
-        int removed;
-        DisableOrphanSdObjects(out removed);
+        DisableOrphanSdObjects(out _);
         ClearSdRenderTexture(source);
     }
 
