@@ -1,6 +1,6 @@
 using Xunit;
 
-/// <summary>The text jobs as a played script and UI labels show them: J1 voice, J2 indent, J5 font, J7 names, J8 UI text.</summary>
+/// <summary>The text jobs as a played script and UI labels show them: voice, indent, font, names and UI text.</summary>
 public class DialogueTests
 {
     static DialogueTests()

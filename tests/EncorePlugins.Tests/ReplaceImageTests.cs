@@ -4,7 +4,7 @@ using UnityEngine;
 using UnityEngine.Video;
 using Xunit;
 
-/// <summary>J6: actor and avatar textures and video players are replaced from trans/img.</summary>
+/// <summary>Actor and avatar textures and video players are replaced from trans/img.</summary>
 public class ReplaceImageTests
 {
     private static readonly ReplaceImagePlugin Plugin = Private.Plugin<ReplaceImagePlugin>();

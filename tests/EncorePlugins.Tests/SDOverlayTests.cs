@@ -3,7 +3,7 @@ using Naninovel;
 using UnityEngine;
 using Xunit;
 
-/// <summary>J9: a stale SD001 overlay and stale portraits are cleaned up after a load or reset.</summary>
+/// <summary>A stale SD001 overlay and stale portraits are cleaned up after a load or reset.</summary>
 public class SDOverlayTests
 {
     private static readonly SDOverlayStateCleanupPlugin Plugin = Private.Plugin<SDOverlayStateCleanupPlugin>();

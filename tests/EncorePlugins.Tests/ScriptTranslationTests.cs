@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.IO;
 using Xunit;
 
-/// <summary>J4: a loaded script's text is swapped for its translation, by game edition.</summary>
+/// <summary>A loaded script's text is swapped for its translation, by game edition.</summary>
 public class ScriptTranslationTests
 {
     private static readonly string Trans = Path.Combine(TestGame.Plugins, "trans");
